@@ -75,6 +75,11 @@ namespace AutoClickerApp
         }
     }
 
+    /// <summary>
+    /// None is 0, so an unset value means no key.
+    /// </summary>
+    enum LicenseKeyType { None, Temporary, Lifetime }
+
     /// <summary>Resultado da validação da chave.</summary>
     internal sealed class LicenseValidationResult
     {
